@@ -113,7 +113,7 @@ namespace AutoUpdater
             FileOperator.DeleteFolder(tempDir);
 
             //启动更新后的应用程序，退出升级程序
-            RunProcess(Path.Combine(currDir.Parent.FullName, exeName));
+            RunProcess(currDir.Parent.FullName, exeName);
 
             clearINIContent(Global.DOWNLOAD_SECTION, Global.START_UP_NAME);
             clearINIContent(Global.DOWNLOAD_SECTION, Global.DOWNLOAD_LINK_KEY);
@@ -267,9 +267,9 @@ namespace AutoUpdater
            
         }
 
-        private void RunProcess(String paths)
+        private void RunProcess(String dir, String paths)
         {
-            string[] s = paths.Split('|');
+            string[] s = Array.ConvertAll(paths.Split('|'), name => Path.Combine(dir, name));
             foreach (string path in s)
             {
                 if(File.Exists(path))
