@@ -49,7 +49,7 @@ static int same(const char *s, const char *e, const char *name)
 /* Finds key in [section]; answers whether the section is there, and fills p. */
 static int find(const char *buf, const char *section, const char *key, struct place *p)
 {
-    const char *line, *next, *s, *e, *eq;
+    const char *line, *next, *s, *e, *close, *eq;
     int in = 0, found = 0;
     memset(p, 0, sizeof *p);
     for (line = buf; *line; line = next)
@@ -61,10 +61,10 @@ static int find(const char *buf, const char *section, const char *key, struct pl
         trim(&s, &e);
         if (s < e && *s == '[')
         {
-            eq = memchr(s, ']', e - s);
+            close = memchr(s, ']', e - s);
             s++;
-            if (eq)
-                e = eq;
+            if (close)
+                e = close;
             trim(&s, &e);
             in = same(s, e, section);
             if (in)
