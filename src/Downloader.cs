@@ -143,7 +143,7 @@ namespace AutoUpdater
             string filePath = Path.Combine(this.directory, Global.DOWNLOAD_ZIP_NAME);
 
             this.filePath = filePath;
-            fs = new FileStream(filePath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite,
+            fs = new FileStream(filePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite,
                 System.IO.FileShare.Read, 1024, System.IO.FileOptions.RandomAccess);
         }
 
@@ -182,6 +182,7 @@ namespace AutoUpdater
                         lock (this)
                         {
                             int readTotal = 0;
+                            fs.Seek(0, SeekOrigin.Begin);
                             int readSize = ns.Read(buffer, 0, buffer.Length);
                             while (readSize > 0)
                             {
@@ -277,6 +278,7 @@ namespace AutoUpdater
                 WebResponse response = request.GetResponse();
                 //获取文件大小
                 totalSize = response.ContentLength;
+                response.Close();
                 //支持断点续传
                 isSection = true;
 

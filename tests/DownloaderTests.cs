@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -133,6 +134,36 @@ namespace AutoUpdater.Tests
             Assert.True(dl.Download(0, dl.Step - 1, 0));
             Assert.True(dl.IsFinished);
             Assert.Equal(dl.TotalSize, dl.CurrentSize);
+            AssertDownloaded(dl);
+        }
+
+        [Fact]
+        public void WholeFileRetryStartsOverInAFreshFile()
+        {
+            // a server whose first answer, one chunk of the whole file, breaks off halfway; the second is whole
+            TcpListener raw = new TcpListener(IPAddress.Loopback, 0);
+            raw.Start();
+            new Thread(() =>
+            {
+                for (int i = 1; i <= 2; i++)
+                    using (TcpClient client = raw.AcceptTcpClient())
+                    {
+                        NetworkStream ns = client.GetStream();
+                        ns.Read(new byte[4096], 0, 4096);
+                        string length = i == 1 ? "Transfer-Encoding: chunked\r\n\r\n" + data.Length.ToString("X")
+                            : "Content-Length: " + data.Length + "\r\n";
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n" + length + "\r\n");
+                        ns.Write(head, 0, head.Length);
+                        ns.Write(data, 0, data.Length * i / 2);
+                    }
+                raw.Stop();
+            }) { IsBackground = true }.Start();
+            // with a longer upgrade.zip left by an earlier run
+            File.WriteAllBytes(Path.Combine(dir, Global.DOWNLOAD_ZIP_NAME), new byte[data.Length * 2]);
+            Downloader dl = new Downloader("http://127.0.0.1:" + ((IPEndPoint)raw.LocalEndpoint).Port + "/", dir);
+
+            Assert.False(dl.Download());
+            Assert.True(dl.Download());
             AssertDownloaded(dl);
         }
 
