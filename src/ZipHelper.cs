@@ -40,6 +40,7 @@ namespace AutoUpdater
                             Directory.CreateDirectory(fileName);
                             continue;
                         }
+                        Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                         fs = File.Create(fileName);
                         int size = 2048;
                         byte[] data = new byte[size];

@@ -19,7 +19,7 @@ namespace AutoUpdater.Tests
             using (ZipOutputStream zs = new ZipOutputStream(File.Create(zip)))
             {
                 zs.PutNextEntry(new ZipEntry("lib/"));
-                foreach (string name in new[] { "lib/a.dll", "app.exe", "../outside.txt" })
+                foreach (string name in new[] { "lib/a.dll", "bin/b.dll", "app.exe", "../outside.txt" })
                 {
                     zs.PutNextEntry(new ZipEntry(name));
                     byte[] text = Encoding.UTF8.GetBytes("content of " + name);
@@ -29,6 +29,7 @@ namespace AutoUpdater.Tests
 
             Assert.True(ZipHelper.UnZip(zip, app, null));
             Assert.Equal("content of lib/a.dll", File.ReadAllText(Path.Combine(app, "lib", "a.dll")));
+            Assert.Equal("content of bin/b.dll", File.ReadAllText(Path.Combine(app, "bin", "b.dll")));
             Assert.Equal("content of app.exe", File.ReadAllText(Path.Combine(app, "app.exe")));
             Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
 
