@@ -107,13 +107,16 @@ namespace AutoUpdater
 
             //将文件解压到安装目录
             string tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TEMP_DIRECTORY);
-            ZipHelper.UnZip(tempDir+"\\"+Global.DOWNLOAD_ZIP_NAME, currDir.Parent.FullName,null);
+            bool unZipped = ZipHelper.UnZip(tempDir+"\\"+Global.DOWNLOAD_ZIP_NAME, currDir.Parent.FullName,null);
 
             //删除文件
             FileOperator.DeleteFolder(tempDir);
 
             //启动更新后的应用程序，退出升级程序
             RunProcess(currDir.Parent.FullName, exeName);
+            //解压失败时保留下载信息，不记录新版本
+            if (!unZipped)
+                Environment.Exit(0);
 
             clearINIContent(Global.DOWNLOAD_SECTION, Global.START_UP_NAME);
             clearINIContent(Global.DOWNLOAD_SECTION, Global.DOWNLOAD_LINK_KEY);
@@ -216,6 +219,10 @@ namespace AutoUpdater
                 {
                     ShowProgress(100);
                 }
+                else
+                {
+                    Thread.Sleep(1000);
+                }
             }
         }
 
@@ -242,6 +249,10 @@ namespace AutoUpdater
                     ShowProgress((int)dl.CurrentProgress);
 
 
+                }
+                else
+                {
+                    Thread.Sleep(1000);
                 }
             }
         }
