@@ -79,9 +79,9 @@ namespace AutoUpdater
                 startNewThread.Start();
 
             }
-            catch (Exception obj_Exception)
+            catch (Exception ex)
             {
-                MessageBox.Show(obj_Exception.Message);
+                MessageBox.Show(ex.Message);
             }
 
 
