@@ -140,9 +140,7 @@ namespace AutoUpdater
 
             this.directory = directory;
 
-            string filePath = Path.Combine(this.directory, Global.DOWNLOAD_ZIP_NAME);
-
-            this.filePath = filePath;
+            this.filePath = Path.Combine(this.directory, Global.DOWNLOAD_ZIP_NAME);
             fs = new FileStream(filePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite,
                 System.IO.FileShare.Read, 1024, System.IO.FileOptions.RandomAccess);
         }

@@ -106,11 +106,10 @@ namespace AutoUpdater
             SetProgress(dl);
 
             //将文件解压到安装目录
-            string tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TEMP_DIRECTORY);
-            bool unZipped = ZipHelper.UnZip(tempDir+"\\"+Global.DOWNLOAD_ZIP_NAME, currDir.Parent.FullName,null);
+            bool unZipped = ZipHelper.UnZip(tempDirectory+"\\"+Global.DOWNLOAD_ZIP_NAME, currDir.Parent.FullName,null);
 
             //删除文件
-            FileOperator.DeleteFolder(tempDir);
+            FileOperator.DeleteFolder(tempDirectory);
 
             //启动更新后的应用程序，退出升级程序
             RunProcess(currDir.Parent.FullName, exeName);
@@ -168,11 +167,10 @@ namespace AutoUpdater
 
                     }
 
-                    int index = i;
                     Dictionary<string, object> d = new Dictionary<string, object>();
                     d.Add("from", from);
                     d.Add("to", to);
-                    d.Add("index", index);
+                    d.Add("index", i);
                     d.Add("dl", dl);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(runTask), d);
                 }
@@ -235,7 +233,6 @@ namespace AutoUpdater
             int index = int.Parse(mObj["index"].ToString());
             Downloader dl = mObj["dl"] as Downloader;
 
-            object[] data = { 100, 0 };
             bool finish = false;
 
 
@@ -244,8 +241,7 @@ namespace AutoUpdater
                 finish = dl.Download(from, to, index);
                 if (finish)
                 {
-                    data[1] = (int)dl.CurrentProgress;
-                    dl.addStepCount();;
+                    dl.addStepCount();
                     ShowProgress((int)dl.CurrentProgress);
 
 
